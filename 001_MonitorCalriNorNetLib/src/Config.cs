@@ -44,9 +44,8 @@ namespace MonitorCalriNor.NetLib
 
         public static string UpdaterPath()
         {
-            // CodeBase is a URI, so the directory taken from it keeps a "file:\" prefix, which
-            // Replace strips.
-            return Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().CodeBase).Replace("file:\\", ""), "Versioning.NetConsoleApp.exe");
+            // CodeBase is a URI, so its local path gives the assembly's plain file path.
+            return Path.Combine(Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().CodeBase).LocalPath), "Versioning.NetConsoleApp.exe");
         }
     }
 }

@@ -1,4 +1,4 @@
-using Alpha.UtilidadesMariano.GeneralLIb.Util;
+using Alpha.UtilidadesCalnonix.GeneralLIb.Util;
 using IniParser;
 using IniParser.Model;
 using System;

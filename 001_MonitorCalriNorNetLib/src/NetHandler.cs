@@ -2,6 +2,7 @@
  * Finds this machine's outbound IPv4 address and the MAC address of the first active non-loopback
  * network interface.
  */
+using System.Configuration;
 using System.Linq;
 using System.Net;
 using System.Net.NetworkInformation;
@@ -15,7 +16,7 @@ namespace MonitorCalriNor.NetLib
         {
             using (Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.IP))
             {
-                IPAddress REMOTE_ENDPOINT = IPAddress.Parse("8.8.8.8");
+                IPAddress REMOTE_ENDPOINT = IPAddress.Parse(ConfigurationManager.AppSettings["RemoteEndpoint"] ?? "8.8.8.8");
                 // Connecting a UDP socket sends nothing; it only makes the OS pick the local
                 // address it would route through, and it throws if no route exists.
                 socket.Connect(REMOTE_ENDPOINT, 65530);

@@ -82,9 +82,8 @@ namespace MonitorCalriNor.NetDA
 
         public int GetIdleTimeout()
         {
-            // Idle timeout is the standard timeout stored for the InnocentRecovery ping type, in
-            // seconds.
-            return GetPingTypeTimeout(PingType.InnocentRecovery);
+            // Idle timeout is the standard timeout stored for the Idle ping type, in seconds.
+            return GetPingTypeTimeout(PingType.Idle);
         }
 
         #region Monitor ops
@@ -152,9 +151,9 @@ namespace MonitorCalriNor.NetDA
             {
                 var parameters = TerminalParameters(Terminal);
                 parameters.Add("RestartStamp", DateTime.Now);
-                parameters.Add("IdPingType", (int)PingType.InnocentRecovery);
+                parameters.Add("IdPingType", (int)PingType.Idle);
 
-                // A restart also resets the ping type to InnocentRecovery, so the idle timeout
+                // A restart also resets the ping type to Idle, so the idle timeout
                 // applies from RestartedAt onward. Zero rows are updated when the terminal has no
                 // SimStatus row, and nothing reports it.
                 var rows = db.Execute("UPDATE SimStatus SET IdPingType = @IdPingType, RestartedAt = @RestartStamp WHERE IdTerminal = @IdTerminal", parameters);

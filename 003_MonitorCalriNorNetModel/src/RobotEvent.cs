@@ -1,6 +1,5 @@
 using Alpha.UtilidadesCalnonix.GeneralLIb.Util;
 using System;
-using MonitorCalriNor.NetLib.Bases;
 
 namespace MonitorCalriNor.NetModel
 {

@@ -1,6 +1,5 @@
 using System;
 using MonitorCalriNor.NetLib;
-using MonitorCalriNor.NetLib.Bases;
 
 namespace MonitorCalriNor.NetModel
 {
