@@ -42,24 +42,24 @@ namespace MonitorCalriNor.Tests
         [Fact]
         public void IniHandlerReadsAndOverwritesTheRobotConfig()
         {
-            string Path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), Guid.NewGuid() + ".ini");
-            File.WriteAllText(Path, "[PARAMETROS]\nConnectionString=Server=db;Password=secret\nTerminal_Numero=1234\nGrupo=7\n");
+            string IniPath = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".ini");
+            File.WriteAllText(IniPath, "[PARAMETROS]\nConnectionString=Server=db;Password=secret\nTerminal_Numero=1234\nGrupo=7\n");
             var Output = new StringWriter();
             var Previous = Console.Out;
             Console.SetOut(Output);
             try
             {
-                var Ini = new IniHandler(Path);
+                var Ini = new IniHandler(IniPath);
                 Assert.Equal("Server=db;Password=secret", Ini.ConnectionString);
                 Assert.Equal(1234, Ini.TerminalId());
                 Assert.Equal(7, Ini.GroupId());
                 Ini.OverwriteConfig("PARAMETROS", "Grupo", "8");
-                Assert.Equal("8", new IniHandler(Path).GetConfig("PARAMETROS", "Grupo"));
+                Assert.Equal("8", new IniHandler(IniPath).GetConfig("PARAMETROS", "Grupo"));
             }
             finally
             {
                 Console.SetOut(Previous);
-                File.Delete(Path);
+                File.Delete(IniPath);
             }
             Assert.Contains("Obtained: [hidden]", Output.ToString());
             Assert.Contains("Obtained: 1234", Output.ToString());
@@ -69,7 +69,7 @@ namespace MonitorCalriNor.Tests
         [Fact]
         public void IniHandlerRejectsBadPathsAndBlankKeys()
         {
-            string Text = System.IO.Path.GetTempFileName();
+            string Text = Path.GetTempFileName();
             try
             {
                 Assert.Contains("The path was empty.", Assert.Throws<ArgumentException>(() => new IniHandler(" ")).Message);
