@@ -32,7 +32,7 @@ namespace MonitorCalriNor.NetLib
         }
         public static string UpdaterPath()
         {
-            string CurDir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().CodeBase).Replace("file:\\", "");
+            string CurDir = Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().CodeBase).LocalPath);
             var res = Path.Combine(CurDir, "Versioning.NetConsoleApp.exe");
             return res;
         }

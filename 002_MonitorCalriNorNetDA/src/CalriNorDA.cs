@@ -68,9 +68,11 @@ namespace MonitorCalriNor.NetDA
             {
                 // The connection is opened and closed only as a reachability probe; any failure,
                 // including a malformed connection string, reports false rather than throwing.
-                var conn = new SqlConnection(this.ConnectionString);
-                conn.Open();
-                conn.Close();
+                using (var conn = new SqlConnection(this.ConnectionString))
+                {
+                    conn.Open();
+                    conn.Close();
+                }
             }
             catch (Exception)
             {

@@ -14,7 +14,7 @@ namespace MonitorCalriNor.NetModel
         public string Version => 
             string.IsNullOrWhiteSpace(ExePath)
             ? null
-            : VersionUtil.ExtractVersion(ExePath, "[0-9]{1}.[0-9]{1}.[0-9]{1}.[0-9]{1}");
+            : VersionUtil.ExtractVersion(ExePath, @"[0-9]+\.[0-9]+\.[0-9]+\.[0-9]+");
         public string ProcessName { get; set; }
 
         /// <summary>
