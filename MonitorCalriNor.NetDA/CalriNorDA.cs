@@ -120,8 +120,7 @@ namespace MonitorCalriNor.NetDA
             {
                 var parameters = TerminalParameters(Terminal);
 
-                var result = db.Query<SimStatus>("SELECT * FROM SimStatus WHERE IdTerminal = @IdTerminal", parameters);
-                return result;
+                return db.Query<SimStatus>("SELECT * FROM SimStatus WHERE IdTerminal = @IdTerminal", parameters);
             }
         }
 
@@ -130,8 +129,7 @@ namespace MonitorCalriNor.NetDA
             LogUtil.Log(MethodBase.GetCurrentMethod().Name, TipoLogEnum.Info);
             using (IDbConnection db = new SqlConnection(ConnectionString))
             {
-                var result = db.Query<SimStatus>("SELECT * FROM SimStatus");
-                return result;
+                return db.Query<SimStatus>("SELECT * FROM SimStatus");
             }
         }
 
@@ -158,7 +156,7 @@ namespace MonitorCalriNor.NetDA
                 // A restart also resets the ping type to Idle, so the idle timeout
                 // applies from RestartedAt onward. Zero rows are updated when the terminal has no
                 // SimStatus row, and nothing reports it.
-                var rows = db.Execute("UPDATE SimStatus SET IdPingType = @IdPingType, RestartedAt = @RestartStamp WHERE IdTerminal = @IdTerminal", parameters);
+                db.Execute("UPDATE SimStatus SET IdPingType = @IdPingType, RestartedAt = @RestartStamp WHERE IdTerminal = @IdTerminal", parameters);
             }
         }
 

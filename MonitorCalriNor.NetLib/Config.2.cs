@@ -9,8 +9,7 @@ namespace MonitorCalriNor.NetLib
     {
         public static string RobotConfigPath()
         {
-            var path = ConfigurationManager.AppSettings["PathConfigAutomatik"];
-            return path;
+            return ConfigurationManager.AppSettings["PathConfigAutomatik"];
         }
         public static string ProgramFilesFolder
         {
@@ -20,8 +19,7 @@ namespace MonitorCalriNor.NetLib
         }
         public static string RobotExePath()
         {
-            var path = ConfigurationManager.AppSettings["PathAutomatikExe"];
-            return path;
+            return ConfigurationManager.AppSettings["PathAutomatikExe"];
         }
         public static string RobotProcessName()
         {
@@ -33,8 +31,7 @@ namespace MonitorCalriNor.NetLib
         public static string UpdaterPath()
         {
             string CurDir = Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().CodeBase).LocalPath);
-            var res = Path.Combine(CurDir, "Versioning.NetConsoleApp.exe");
-            return res;
+            return Path.Combine(CurDir, "Versioning.NetConsoleApp.exe");
         }
     }
 }

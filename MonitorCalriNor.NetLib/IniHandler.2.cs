@@ -72,7 +72,7 @@ namespace MonitorCalriNor.NetLib
                 throw new ArgumentNullException("You have to provide both a Section and a Key");
             }
             LogUtil.Log($"Getting key {Key} from section {Section} of the config.");
-            string Result = (ConfigData[Section][Key]);
+            string Result = ConfigData[Section][Key];
             // Values of keys containing ConnectionString or Password, in any case, are masked in
             // the log.
             bool Sensitive = Key.IndexOf("ConnectionString", StringComparison.OrdinalIgnoreCase) >= 0
@@ -101,7 +101,7 @@ namespace MonitorCalriNor.NetLib
             if (InvalidPath(AutomatikConfigPath, out ErrorMessage))
             {
                 throw new ArgumentException($"The provided Config.ini path ({AutomatikConfigPath}) was invalid. ErrorMessage: {ErrorMessage}");
-            };
+            }
         }
         private bool InvalidPath(string Path, out string ErrorMessage)
         {
