@@ -199,13 +199,13 @@ namespace MonitorCalriNor.NetDA
             }
         }
 
-        public void UpdateMonitorPing(SimStatus Terminal)
+        public void UpdateMonitorPing(SimStatus Status)
         {
             LogUtil.Log(MethodBase.GetCurrentMethod().Name, TipoLogEnum.Info);
             using (IDbConnection db = new SqlConnection(ConnectionString))
             {
-                var parameters = StatusParameters(Terminal);
-                parameters.Add("Stamp", Terminal.MonitorPing);
+                var parameters = StatusParameters(Status);
+                parameters.Add("Stamp", Status.MonitorPing);
 
                 // A successful monitor ping also clears any MonitorErrorMessage left by
                 // LogMonitorError. IdGrupo is bound but not used by this statement.
